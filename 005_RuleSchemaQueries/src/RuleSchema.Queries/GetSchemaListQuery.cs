@@ -1,0 +1,12 @@
+using AdvanceRule.Shared.Models;
+
+namespace RuleSchema.Queries
+{
+    public class GetSchemaListQuery : CommonQueryModel
+    {
+        public GetSchemaListQuery()
+        {
+
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using Expression.Query.Models;
+
+namespace Expression.Query
+{
+    /// <summary>
+    ///     Class GetAutocompleteSuggestionQuery.
+    /// </summary>
+    public class GetAutocompleteSuggestionQuery
+    {
+        public GetAutocompleteSuggestionQuery()
+        {
+        }
+    }
+}

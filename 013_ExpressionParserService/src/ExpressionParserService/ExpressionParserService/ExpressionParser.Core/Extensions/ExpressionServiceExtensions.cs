@@ -1,0 +1,13 @@
+using ExpressionParser.Services;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ExpressionParser.Extensions
+{
+    public static class ExpressionServiceExtensions
+    {
+        public static IServiceCollection RegisterExpressionServicesScoped(this IServiceCollection services) {
+          services.AddScoped<ExpressionService>();
+            return services;
+        }
+    }
+}

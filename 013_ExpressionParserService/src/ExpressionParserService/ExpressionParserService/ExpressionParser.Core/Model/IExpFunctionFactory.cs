@@ -1,0 +1,7 @@
+namespace ExpressionParser.Model
+{
+    public interface IExpFunctionFactory
+    {
+        ExpressionNode Create(string fnId, ExpressionNode exp);
+    }
+}

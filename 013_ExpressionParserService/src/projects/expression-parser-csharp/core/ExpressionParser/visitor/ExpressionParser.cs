@@ -1,0 +1,285 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Expression.Core.Model;
+using ExpressionParser.Class;
+using ExpressionParser.Exceptions;
+using ExpressionParser.Model;
+using ExpressionParser.Model.ExpressionModels;
+using ExpressionParser.Model.Factories;
+
+namespace ExpressionParser;
+
+public class ExpressionParser
+{
+    private readonly ExpFunctionFactory _expFunctionFactory;
+    private string _statement;
+    private readonly Lexer _lexer;
+    public string AttributeThisForCurrentExpression;
+    public List<MappedAttributeForParser> AllAttributes { get; init; }
+
+    private ExpressionNode? _parsedExpression;
+    public IDictionary<string, ValueWithType?> AttributeValues;
+    private List<string> ListOfIds { get; set; }
+    public AttributeValueCollector Collector;
+
+
+    public ExpressionParser(ExpFunctionFactory expFunctionFactory)
+    {
+        _expFunctionFactory = expFunctionFactory;
+        _statement = "";
+        _lexer = new Lexer();
+        AllAttributes = [];
+        AttributeThisForCurrentExpression = "";
+        ListOfIds = [];
+        AttributeValues = new Dictionary<string, ValueWithType?>();
+        Collector = new AttributeValueCollector();
+    }
+
+    public void ParseExpression(string expr)
+    {
+        if (string.IsNullOrEmpty(expr))
+        {
+            return;
+        }
+        var newExpr = "";
+        var equalRegex = @"(?<![=<>!])=(?!=)";
+        var parts = Regex.Split(expr, equalRegex);
+        if (parts.Length == 2)
+        {
+            var partFirst = parts[0].Trim();
+            if (partFirst != "x" && partFirst != "X" && partFirst != AttributeThisForCurrentExpression)
+            {
+                throw new ExpressionSyntaxError("Only assignment to \"" + AttributeThisForCurrentExpression + "\" is allowed.");
+            }
+
+            newExpr = parts[1].Trim();
+        }
+        else if (parts.Length > 2)
+        {
+            throw new ExpressionSyntaxError("Only assignment to \"" + AttributeThisForCurrentExpression + "\" is allowed.");
+        }
+        else
+        {
+            newExpr = expr;
+        }
+        _statement = newExpr;
+        _lexer.Init(_statement);
+        _parsedExpression = Program();
+    }
+
+    /**
+     * Entry point of our parsing program
+     */
+    private ExpressionNode Program()
+    {
+        var e = ParseLogicalExpression();
+        if (_lexer.GetCurrentToken().TokenKind != "EOL")
+        {
+            throw new ExpressionSyntaxError($"Unexpected {_lexer.GetCurrentToken().value} at position {_lexer.LastTokenStartPosition}");
+        }
+        return e;
+    }
+
+    /**
+     * Parse Term like : Ex. accounts.balance > 1000 || not (accounts.balance <= 500)
+     */
+    private ExpressionNode ParseLogicalExpression()
+    {
+        var left = ParseComparisonExpression();
+
+        while (_lexer.GetCurrentToken().TokenKind == "LOGICOP")
+        {
+            var op = _lexer.GetCurrentToken().value;
+            _lexer.Eat("LOGICOP");
+            var right = ParseComparisonExpression();
+            left = new ExpLogicalOperation(left, right, op);
+        }
+        return left;
+    }
+
+    private ExpressionNode ParseComparisonExpression()
+    {
+        var e1 = ParseArithmeticExpression();
+        while (_lexer.GetCurrentToken().TokenKind == "COMPROP")
+        {
+            var op = _lexer.GetCurrentToken().value;
+            _lexer.Eat("COMPROP");
+            var e2 = ParseArithmeticExpression();
+            e1 = new ExpComparisionOperation(e1, e2, op);
+        }
+
+        return e1;
+    }
+
+    private ExpressionNode ParseArithmeticExpression()
+    {
+        var node = ParseTerm();
+        while (_lexer.GetCurrentToken().TokenKind == "ARITHOP" && (_lexer.GetCurrentToken().value == "+" || _lexer.GetCurrentToken().value == "-"))
+        {
+            var token = _lexer.GetCurrentToken();
+            _lexer.Eat("ARITHOP");
+            var newNode = ParseTerm();
+            node = new ExpArithmeticOperation(node, newNode, token.value);
+        }
+
+        return node;
+    }
+
+    private ExpressionNode ParseTerm()
+    {
+        var node = ParseFactor();
+        while (_lexer.GetCurrentToken().TokenKind == "ARITHOP" && (_lexer.GetCurrentToken().value == "*" || _lexer.GetCurrentToken().value == "/"))
+        {
+            var token = _lexer.GetCurrentToken();
+            _lexer.Eat("ARITHOP");
+            var newnode = ParseFactor();
+            node = new ExpArithmeticOperation(node, newnode, token.value);
+        }
+
+        return node;
+    }
+
+    private ExpressionNode ParseFactor()
+    {
+        var token = _lexer.GetCurrentToken();
+        switch (token.TokenKind)
+        {
+            case "NUMBER":
+                var numberWhole = _lexer.GetCurrentToken().value;
+                var numberDecimal = "";
+                _lexer.Eat("NUMBER");
+                if (_lexer.GetCurrentToken().TokenKind == "DOT")
+                {
+                    _lexer.Eat("DOT");
+                    if (_lexer.GetCurrentToken().TokenKind != "NUMBER")
+                    {
+                        throw new ExpressionSyntaxError($"Invalid Number input at {_lexer.LastTokenStartPosition}");
+                    }
+
+                    numberDecimal = _lexer.GetCurrentToken().value;
+                    _lexer.Eat("NUMBER");
+                }
+
+                return new ExpNumber(double.Parse(numberWhole + (numberDecimal.Length == 0 ? "" : "." + numberDecimal), CultureInfo.InvariantCulture));
+            case "STRING":
+                var identifier = _lexer.GetCurrentToken().value;
+                _lexer.Eat("STRING");
+                return new ExpString(identifier);
+            case "BOOLEAN":
+                var identifier1 = _lexer.GetCurrentToken().value;
+                _lexer.Eat("BOOLEAN");
+                return new ExpBool(identifier1 == "true");
+            case "ID":
+                var id = _lexer.GetCurrentToken().value;
+                _lexer.Eat("ID");
+                ListOfIds.Add(id);
+                return new ExpId(id, AttributeValues,Collector, AllAttributes, _expFunctionFactory);
+            case "FUNCTION":
+                var funcName = _lexer.GetCurrentToken().value;
+                _lexer.Eat("FUNCTION");
+                ExpressionNode? exp = null;
+                if (_lexer.GetCurrentToken().TokenKind != "RBR")
+                {
+                    exp = ParseLogicalExpression();
+                }
+
+                _lexer.Eat("RBR");
+                return _expFunctionFactory.Create(funcName.Substring(0, funcName.Length - 1), exp);
+            case "THIS":
+                _lexer.Eat("THIS");
+                ListOfIds.Add(AttributeThisForCurrentExpression);
+                return new ExpId(AttributeThisForCurrentExpression, AttributeValues, Collector, AllAttributes, _expFunctionFactory);
+            case "LBR":
+                _lexer.Eat("LBR");
+                var exp1 = ParseLogicalExpression();
+                _lexer.Eat("RBR");
+                return exp1;
+            case "UNARYOP":
+                var op = _lexer.GetCurrentToken().value;
+                _lexer.Eat("UNARYOP");
+                var factor = ParseFactor();
+                return new ExpUnary(factor);
+            case "NULLVALUE":
+                _lexer.Eat("NULLVALUE");
+                return new ExpNull();
+            default:
+                throw new Exception($"Unexpected token: {token.value} at {_lexer.LastTokenStartPosition}");
+        }
+    }
+
+    public object GetCalculatedValue()
+    {
+        if (_parsedExpression == null)
+        {
+            _parsedExpression = new ExpNull();
+        }
+
+        return _parsedExpression.Calculate();
+    }
+
+    public bool IsValidParsedExpression()
+    {
+        return _parsedExpression == null || _parsedExpression.Validate();
+    }
+
+    public void CheckDependency()
+    {
+        var dependencyMap = new HashSet<string>();
+        dependencyMap.Add(AttributeThisForCurrentExpression);
+        foreach (var mappedAttributeForParser in ListOfIds)
+        {
+            _checkDependencyForAttr(mappedAttributeForParser, dependencyMap);
+        }
+    }
+
+    private void _checkDependencyForAttr(string attr, HashSet<string> dependencyMap)
+    {
+        if (dependencyMap.Contains(attr))
+        {
+            throw new ExpressionSyntaxError(attr + " is a circular dependency.");
+        }
+
+        dependencyMap.Add(attr);
+
+        var mappedAttributeForParser = AllAttributes.Find(el => el.AttributeId == attr);
+        if (mappedAttributeForParser == null)
+        {
+            return;
+        }
+
+        var calcExpression = mappedAttributeForParser.ValueCalculationExpressions
+            .Select(calc =>
+            {
+                List<string> list = [calc.Condition, calc.TrueCalculation, calc.FalseCalculation];
+                return list;
+            }).SelectMany(list => list).ToList();
+
+        if (calcExpression == null)
+        {
+            return;
+        }
+
+        foreach (var s in calcExpression)
+        {
+            var exParser = new ExpressionParser(_expFunctionFactory) { AllAttributes = AllAttributes, AttributeThisForCurrentExpression = attr };
+            try
+            {
+                exParser.ParseExpression(s);
+            }
+            catch (Exception ex)
+            {
+                throw new ExpressionSyntaxError($"Parsing Error calculation expression of \"{attr}\" for expression: \"{s}\" with message: \"{ex.Message}\"");
+            }
+
+            foreach (var newAttr in exParser.ListOfIds)
+            {
+                _checkDependencyForAttr(newAttr, dependencyMap);
+            }
+        }
+
+        dependencyMap.Remove(attr);
+    }
+}

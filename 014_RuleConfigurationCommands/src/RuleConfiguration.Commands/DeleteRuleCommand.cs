@@ -1,0 +1,7 @@
+namespace RuleConfiguration.Commands
+{
+    public class DeleteRuleCommand
+    {
+        public string RuleItemId { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace RuleConfiguration.Commands.Models;
+
+public class NwpAttributeFormulaUpdate  : AttributeFormulaUpdate
+{
+    public bool IsEnabledForNwp { get; set; } = true;
+}

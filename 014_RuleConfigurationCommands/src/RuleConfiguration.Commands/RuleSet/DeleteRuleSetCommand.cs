@@ -1,0 +1,7 @@
+namespace RuleConfiguration.Commands.RuleSet
+{
+    public class DeleteRuleSetCommand
+    {
+        public string RuleSetItemId { get; set; }
+    }
+}

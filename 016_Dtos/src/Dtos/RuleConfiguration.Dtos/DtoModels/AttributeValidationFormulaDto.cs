@@ -1,0 +1,8 @@
+using AdvanceRule.Entities.Rule;
+
+namespace RuleConfiguration.Dtos.DtoModels;
+
+public class AttributeValidationFormulaDto:RuleFormula
+{
+
+}

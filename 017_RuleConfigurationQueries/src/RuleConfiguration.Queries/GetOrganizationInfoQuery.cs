@@ -1,0 +1,6 @@
+namespace RuleConfiguration.Queries;
+
+public class GetOrganizationInfoQuery
+{
+    public string? NetworkPartnerId { get; set; }
+}

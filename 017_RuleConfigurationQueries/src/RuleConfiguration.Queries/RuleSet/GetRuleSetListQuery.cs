@@ -1,0 +1,7 @@
+using AdvanceRule.Shared.Models;
+
+namespace RuleConfiguration.Queries.RuleSet;
+
+public class GetRuleSetListQuery : CommonQueryModel
+{
+}
