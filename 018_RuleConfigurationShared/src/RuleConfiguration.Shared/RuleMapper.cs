@@ -77,7 +77,7 @@ public static class RuleMethodExtensions
         return value?.Trim() ?? "";
     }
 
-    public static OrganizationRuleConfiguration ToObritecNwpAttribute(this AdvanceRule.Entities.Rule.RuleConfiguration value, NetworkPartner nwp)
+    public static OrganizationRuleConfiguration ToObritecNwpAttribute(this AdvanceRule.Entities.Rule.RuleConfiguration value, NetworkPartner nwp = null)
     {
         var nwpAttribute = new OrganizationRuleConfiguration();
 

@@ -1,5 +1,6 @@
+using AdvanceRule.Shared.Extensions;
+using AdvanceRule.Shared.Models;
 using MongoDB.Driver;
-using SeliseBlocks.Genesis.Framework.Exceptions;
 using System.Linq.Expressions;
 using System.Reflection;
 
@@ -32,6 +33,16 @@ namespace AdvanceRule.Core
                               .ToList();
 
             return updateDefinitionBuilder.Combine(updates);
+        }
+
+        public static async Task<PaginatedQueryDataModel<T>> ToPaginatedListAsync<T>(this IMongoCollection<T> collection, FilterDefinition<T> filter, SortDefinition<T> sort, int pageNumber, int pageSize, ProjectionDefinition<T>? projection = null)
+        {
+            pageNumber = pageNumber < 1 ? 1 : pageNumber;
+            var totalCount = await collection.CountDocumentsAsync(filter);
+            var page = collection.Find(filter).Sort(sort).Skip((pageNumber - 1) * pageSize).Limit(pageSize);
+            var items = projection is null ? await page.ToListAsync() : await page.Project<T>(projection).ToListAsync();
+
+            return HelperMethods.CreatePaginatedDataModel(items, pageSize, pageNumber, (int)totalCount);
         }
     }
 }

@@ -5,7 +5,6 @@ using AdvanceRule.Entities.Rule;
 using AdvanceRule.Shared;
 using AdvanceRule.Shared.Models;
 using Expression.Core.Model;
-using Expression.Core.Models;
 using Expression.Query;
 using Expression.Query.Models;
 using ExpressionParser.Class;
@@ -21,6 +20,8 @@ using System.Linq;
 using System.Threading.Tasks;
 
 namespace ExpressionParser.Services;
+
+using RuleConfiguration = AdvanceRule.Entities.Rule.RuleConfiguration;
 
 public class ExpressionService
 {
@@ -111,7 +112,7 @@ public class ExpressionService
             throw new Exception("Invalid context provided. No Attribute or Variable named: " + expression.InContextOf);
         }
 
-        var parser = new Class.ExpressionParser(ExpFunctionFactory)
+        var parser = new ExpressionParser(ExpFunctionFactory)
         {
             AllAttributes = mappedAttributes,
             AttributeThisForCurrentExpression = expression.InContextOf,
@@ -176,7 +177,7 @@ public class ExpressionService
     {
         try
         {
-            var parser = new Class.ExpressionParser(ExpFunctionFactory)
+            var parser = new ExpressionParser(ExpFunctionFactory)
             {
                 AllAttributes = allAttributes,
                 AttributeThisForCurrentExpression = currentAttr,

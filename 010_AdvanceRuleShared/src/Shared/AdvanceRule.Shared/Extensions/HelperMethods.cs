@@ -214,7 +214,7 @@ public static class HelperMethods
         return JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(value));
     }
 
-    public static T? CreateCopy<T>(T? value) where T : class
+    public static T? CreateCopy<T>(this T? value) where T : class
     {
         return value?.Clone();
     }

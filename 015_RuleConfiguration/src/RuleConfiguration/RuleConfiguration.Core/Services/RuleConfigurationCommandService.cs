@@ -42,7 +42,7 @@ namespace RuleConfiguration.Core.Services
                 ItemId = command.VariableItemId,
                 CreateDate = DateTime.UtcNow,
                 LastUpdateDate = DateTime.UtcNow,
-                AttributeType = command.AttributeType ?? RuleConfigurationTypeEnum.ContractAttribute,
+                AttributeType = command.AttributeType ?? RuleConfigurationTypeEnum.Attribute,
                 AttributeId = command.VariableId,
                 AttributeDescription = command.VariableDescription,
                 ObritecContractTypes = command.ObritecContractTypes,

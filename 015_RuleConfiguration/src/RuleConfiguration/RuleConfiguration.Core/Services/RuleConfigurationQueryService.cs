@@ -75,7 +75,7 @@ namespace RuleConfiguration.Core.Services
             if (query.OrderBy == null)
             {
                 query.OrderBy = "CreateDate";
-                query.Order = OrderType.Desc;
+                query.Order = OrderType.Descending;
             }
             if (query.NetworkPartnerNr == null) {
                 var result= await _repository.FindByPaginationAsync<AdvanceRule.Entities.Rule.RuleConfiguration>(PrepareAttributeFilter<AdvanceRule.Entities.Rule.RuleConfiguration>(query), query.OrderBy, query.Order, query.PageNumber, query.PageSize);
@@ -102,7 +102,7 @@ namespace RuleConfiguration.Core.Services
             if (query.OrderBy == null)
             {
                 query.OrderBy = "CreateDate";
-                query.Order = OrderType.Desc;
+                query.Order = OrderType.Descending;
             }
             if (query.NetworkPartnerIds != null && query.NetworkPartnerIds.Count > 0)
             {
@@ -137,7 +137,7 @@ namespace RuleConfiguration.Core.Services
             if (query.OrderBy == null)
             {
                 query.OrderBy = "CreateDate";
-                query.Order = OrderType.Desc;
+                query.Order = OrderType.Descending;
             }
             var builder = Builders<RuleChangelog>.Filter;
             var filter = builder.Empty;
@@ -169,7 +169,7 @@ namespace RuleConfiguration.Core.Services
             if (query.OrderBy == null)
             {
                 query.OrderBy = "CreateDate";
-                query.Order = OrderType.Desc;
+                query.Order = OrderType.Descending;
             }
             var builder = Builders<RuleConfigurationSet>.Filter;
             var filter = builder.Empty;

@@ -26,7 +26,7 @@ public class RuleSchemaQueryService
 		if (query.OrderBy == null)
 		{
 			query.OrderBy = "CreateDate";
-			query.Order = OrderType.ByDescending;
+			query.Order = OrderType.Descending;
 		}
 
 		return (await _advanceRuleMongoRepository.FindByPaginationAsync(filter, query.OrderBy, query.Order, query.PageNumber, query.PageSize)).ToBusinessResponse(delegate(RuleApiSchema x)
@@ -61,6 +61,6 @@ public class RuleSchemaQueryService
 
 	public async Task<BusinessResponse<List<RuleApiEndpointLog>>> GetApiCallLogs(GetApiCallLogsQuery query)
 	{
-		return (await _advanceRuleMongoRepository.FindByPaginationAsync(Builders<RuleApiEndpointLog>.Filter.Empty, string.IsNullOrEmpty(query.OrderBy) ? "CreateDate" : query.OrderBy, OrderType.ByDescending, query.PageNumber, query.PageSize)).ToBusinessResponse((RuleApiEndpointLog x) => x);
+		return (await _advanceRuleMongoRepository.FindByPaginationAsync(Builders<RuleApiEndpointLog>.Filter.Empty, string.IsNullOrEmpty(query.OrderBy) ? "CreateDate" : query.OrderBy, OrderType.Descending, query.PageNumber, query.PageSize)).ToBusinessResponse((RuleApiEndpointLog x) => x);
 	}
 }

@@ -1,3 +1,4 @@
+using ExpressionParser.Model.Factories;
 using ExpressionParser.Services;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -7,6 +8,7 @@ namespace ExpressionParser.Extensions
     {
         public static IServiceCollection RegisterExpressionServicesScoped(this IServiceCollection services) {
           services.AddScoped<ExpressionService>();
+          services.AddScoped<ExpFunctionFactory>();
             return services;
         }
     }

@@ -1,0 +1,7 @@
+namespace AdvanceRule.Core.Contracts
+{
+    public interface IBusinessConfiguration
+    {
+        string? DbName { get; }
+    }
+}
