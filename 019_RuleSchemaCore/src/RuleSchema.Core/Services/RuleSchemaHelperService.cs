@@ -196,12 +196,12 @@ public class RuleSchemaHelperService
                         var deserializedBody = JsonConvert.DeserializeObject(bodyString);
                         if (deserializedBody != null)
                         {
-                            request.AddJsonBody(deserializedBody);
+                            request.AddParameter("application/json", JsonConvert.SerializeObject(deserializedBody), ParameterType.RequestBody);
                         }
                     }
                     else
                     {
-                        request.AddJsonBody(body);
+                        request.AddParameter("application/json", JsonConvert.SerializeObject(body), ParameterType.RequestBody);
                     }
                 }
                 else if (endpoint.RequestBody.ContentType.Contains("form"))

@@ -18,6 +18,9 @@ namespace AdvanceRule.Core.Repositories
 
         public Task InsertManyAsync<T>(List<T> data)
         {
+            if (data.Any() == false)
+                return Task.CompletedTask;
+
             return GetCollection<T>().InsertManyAsync(data);
         }
 

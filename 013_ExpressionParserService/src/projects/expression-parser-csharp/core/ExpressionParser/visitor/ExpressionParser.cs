@@ -242,13 +242,13 @@ public class ExpressionParser
             throw new ExpressionSyntaxError(attr + " is a circular dependency.");
         }
 
-        dependencyMap.Add(attr);
-
         var mappedAttributeForParser = AllAttributes.Find(el => el.AttributeId == attr);
         if (mappedAttributeForParser == null)
         {
             return;
         }
+
+        dependencyMap.Add(attr);
 
         var calcExpression = mappedAttributeForParser.ValueCalculationExpressions
             .Select(calc =>
