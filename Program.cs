@@ -70,6 +70,7 @@ schemas.MapPost("/GetApiCallLogs", (GetApiCallLogsQuery query, RuleSchemaQuerySe
 
 var expressions = app.MapGroup("/Expression");
 expressions.MapPost("/ValidateExpression", (VerifyExpressionQuery query, ExpressionService service) => service.ValidateExpression(query));
+expressions.MapPost("/GetAutocompleteSuggestion", (GetAutocompleteSuggestionQuery query, ExpressionService service) => service.GetAutocompleteSuggestion(query));
 expressions.MapPost("/ExecuteFlow", (string flowId, string? networkPartnerNumber, Dictionary<string, ValueWithType> values, ExpressionService service) => service.ExecuteFlow(flowId, values, networkPartnerNumber));
 
 app.Run();

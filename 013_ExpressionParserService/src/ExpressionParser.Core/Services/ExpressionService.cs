@@ -3,6 +3,7 @@ using AdvanceRule.Entities.OpenApi;
 using AdvanceRule.Entities.OpenApi.Models;
 using AdvanceRule.Entities.Rule;
 using AdvanceRule.Shared;
+using AdvanceRule.Shared.Enums.ObritecAttribute;
 using AdvanceRule.Shared.Models;
 using Expression.Core.Model;
 using Expression.Query;
@@ -126,6 +127,25 @@ public class ExpressionService
             response.AddErrorMessage("INVALID_EXPRESSION", "Expression is not valid");
         }
         return response;
+    }
+
+    public async Task<BusinessResponse<List<AutocompleteSuggestion>>> GetAutocompleteSuggestion(GetAutocompleteSuggestionQuery query)
+    {
+        List<RuleConfiguration> attributes = await Repository.Find(Builders<RuleConfiguration>.Filter.Empty).ToListAsync();
+        List<RuleApiSchemaEndpoint> endpoints = await Repository.Find(Builders<RuleApiSchemaEndpoint>.Filter.Empty).ToListAsync();
+
+        List<AutocompleteSuggestion> suggestions =
+        [
+            .. attributes.Select(x => new AutocompleteSuggestion
+            {
+                Type = x.AttributeType == RuleConfigurationTypeEnum.Variable ? SuggestionType.Variable : SuggestionType.Attribute,
+                Value = x.AttributeId
+            }),
+            .. endpoints.Select(x => new AutocompleteSuggestion { Type = SuggestionType.Function, Value = x.OperationId }),
+            .. ReservedKeywords.ReservedKeywordsList.Select(x => new AutocompleteSuggestion { Type = SuggestionType.ReservedKeywords, Value = x }),
+        ];
+
+        return new BusinessResponse<List<AutocompleteSuggestion>> { Data = suggestions };
     }
 
     public async Task<object> ExecuteFlow(string flowId,
