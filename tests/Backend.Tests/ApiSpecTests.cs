@@ -19,6 +19,16 @@ public class ApiSpecTests(App app, FakeApi api) : IClassFixture<App>, IClassFixt
     }
 
     [Fact]
+    public async Task ProcessApiSpecDoc_keeps_the_stored_models_when_the_document_fails_to_read_as_json()
+    {
+        await app.Post("/RuleSchema/ProcessApiSpecDoc", new { DocumentUrl = api.Url + "/quotes.json" });
+
+        await app.PostFailing("/RuleSchema/ProcessApiSpecDoc", new { DocumentUrl = api.Url + "/plain.yaml" });
+
+        Assert.Equal(["Quote", "Person", "Code"], (await app.Repository.GetItemsAsync(Builders<RuleApiSchemaModel>.Filter.Empty)).Select(x => x.SchemaName));
+    }
+
+    [Fact]
     public async Task ClearApiSpec_removes_the_stored_endpoints_and_models()
     {
         await app.Post("/RuleSchema/ProcessApiSpecDoc", new { DocumentUrl = api.Url + "/quotes.json" });

@@ -12,7 +12,9 @@ namespace Backend.Tests;
 public sealed class App : IDisposable
 {
     private readonly WebApplicationFactory<Program> _factory = new WebApplicationFactory<Program>()
-        .WithWebHostBuilder(host => host.UseSetting("DatabaseName", "test_" + Guid.NewGuid().ToString("N")));
+        .WithWebHostBuilder(host => host
+            .UseSetting("DatabaseName", "test_" + Guid.NewGuid().ToString("N"))
+            .UseSetting("AllowedDocumentHosts:0", "127.0.0.1"));
 
     public IAdvanceRuleMongoRepository Repository => _factory.Services.GetRequiredService<IAdvanceRuleMongoRepository>();
 

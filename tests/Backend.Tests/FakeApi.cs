@@ -10,7 +10,7 @@ public sealed class FakeApi : IDisposable
     private readonly HttpListener _listener = new();
     public int Port { get; }
     public string Url => $"http://127.0.0.1:{Port}";
-    public Dictionary<string, string> Documents { get; } = new() { ["/quotes.json"] = Quotes, ["/plain.json"] = Plain };
+    public Dictionary<string, string> Documents { get; } = new() { ["/quotes.json"] = Quotes, ["/plain.json"] = Plain, ["/plain.yaml"] = PlainYaml };
     public List<Call> Calls { get; } = [];
 
     public record Call(string Method, string PathAndQuery, WebHeaderCollection Headers, string Cookies, string Body);
@@ -52,8 +52,8 @@ public sealed class FakeApi : IDisposable
         }
     }
 
-    /// <summary>Parameters from the operation and its path item, two content types, a generated operation id,
-    /// an API key, a server variable, and schema fields of several types.</summary>
+    /// <summary>Parameters from the operation and its path item (their schemas references), two content types, a generated
+    /// operation id, an API key, a server variable, and schema fields of several types.</summary>
     public const string Quotes = """
         {
           "openapi": "3.0.1",
@@ -62,14 +62,14 @@ public sealed class FakeApi : IDisposable
           "paths": {
             "/quotes/{quoteId}": {
               "parameters": [
-                { "name": "quoteId", "in": "path", "required": true, "schema": { "type": "string" } },
+                { "name": "quoteId", "in": "path", "required": true, "schema": { "$ref": "#/components/schemas/Code" } },
                 { "name": "X-Tenant", "in": "header", "schema": { "type": "string" } }
               ],
               "post": {
                 "operationId": "createQuote",
                 "security": [ { "X-Api-Key": [] } ],
                 "parameters": [
-                  { "name": "lang", "in": "query", "required": true, "schema": { "type": "string" } },
+                  { "name": "lang", "in": "query", "required": true, "schema": { "$ref": "#/components/schemas/Code" } },
                   { "name": "session", "in": "cookie", "schema": { "type": "string" } }
                 ],
                 "requestBody": { "content": {
@@ -88,7 +88,8 @@ public sealed class FakeApi : IDisposable
                 "premium": { "type": "number" }, "holder": { "type": "string" },
                 "items": { "type": "array", "items": { "type": "string" } },
                 "owner": { "$ref": "#/components/schemas/Person" } } },
-              "Person": { "type": "object", "properties": { "name": { "type": "string" } } }
+              "Person": { "type": "object", "properties": { "name": { "type": "string" } } },
+              "Code": { "type": "string" }
             }
           }
         }
@@ -102,6 +103,13 @@ public sealed class FakeApi : IDisposable
           "servers": [ { "url": "http://127.0.0.1:{PORT}" } ],
           "paths": { "/plain": { "get": { "operationId": "getPlain", "responses": { "200": { "description": "ok" } } } } }
         }
+        """;
+
+    /// <summary>The plain document written in YAML.</summary>
+    public const string PlainYaml = """
+        openapi: 3.0.1
+        info: { title: Plain, version: "2.0" }
+        paths: { /plain: { get: { operationId: getPlain, responses: { "200": { description: ok } } } } }
         """;
 
     public void Dispose() => _listener.Close();

@@ -38,6 +38,20 @@ public class RuleSchemaTests(App app, FakeApi api) : IClassFixture<App>, IClassF
         Assert.Equal(["getPlain"], OperationIds(await Details(schema.GetProperty("itemId").GetString()!)));
     }
 
+    [Theory]
+    [InlineData("/RuleSchema/InsertNewSchema")]
+    [InlineData("/RuleSchema/UpdateExistingSchema")]
+    [InlineData("/RuleSchema/ProcessApiSpecDoc")]
+    public async Task Documents_are_fetched_only_from_the_allowed_hosts(string route)
+    {
+        var itemId = await Insert("Kept " + Guid.NewGuid(), "/plain.json");
+
+        var response = await app.Post(route, new { SchemaItemId = itemId, DocumentUrl = $"http://localhost:{api.Port}/quotes.json" });
+
+        Assert.Equal("DOCUMENT_URL_NOT_ALLOWED", response.GetProperty("errorMessages")[0].GetProperty("key").GetString());
+        Assert.Equal(["getPlain"], OperationIds(await Details(itemId)));
+    }
+
     [Fact]
     public async Task GetSchemaList_lists_the_newest_schema_first()
     {
@@ -125,14 +139,14 @@ public class RuleSchemaTests(App app, FakeApi api) : IClassFixture<App>, IClassF
     }
 
     [Fact]
-    public async Task GetApiCallLogs_lists_each_call_with_its_parameters()
+    public async Task GetApiCallLogs_lists_each_call_with_its_parameters_but_not_their_secrets()
     {
-        await CallQuote("""{"quoteId":"logged","lang":"fr"}""");
+        await CallQuote("""{"quoteId":"logged","lang":"fr","X-Api-Key":"secret"}""");
 
         var log = (await app.Post("/RuleSchema/GetApiCallLogs", new { })).GetProperty("data").EnumerateArray()
             .First(x => x.GetProperty("parameters").GetString()!.Contains("logged"));
 
         Assert.Equal("createQuote", log.GetProperty("openRationId").GetString());
-        Assert.Equal("""{"quoteId":"logged","lang":"fr"}""", log.GetProperty("parameters").GetString());
+        Assert.Equal("""{"quoteId":"logged","lang":"fr","X-Api-Key":"***"}""", log.GetProperty("parameters").GetString());
     }
 }

@@ -18,10 +18,12 @@ namespace RuleSchema.Core.Services
     {
         private readonly IAdvanceRuleMongoRepository _repository;
         private readonly Dictionary<string, RuleApiSchemaSecurityRequirement> _securitySchemeCache;
+        private readonly IBusinessConfiguration _businessConfiguration;
 
-        public OpenApiParserService(IAdvanceRuleMongoRepository repository)
+        public OpenApiParserService(IAdvanceRuleMongoRepository repository, IBusinessConfiguration businessConfiguration)
         {
             _repository = repository;
+            _businessConfiguration = businessConfiguration;
             _securitySchemeCache = new Dictionary<string, RuleApiSchemaSecurityRequirement>();
         }
 
@@ -32,6 +34,11 @@ namespace RuleSchema.Core.Services
             if (string.IsNullOrEmpty(command.DocumentUrl))
             {
                 response.AddErrorMessage("DOCUMENT_URL_IS_EMPTY", "DocumentUrl is empty");
+                return response;
+            }
+            if (!_businessConfiguration.IsAllowedDocumentUrl(command.DocumentUrl))
+            {
+                response.AddErrorMessage("DOCUMENT_URL_NOT_ALLOWED", "DocumentUrl host is not allowed");
                 return response;
             }
 
@@ -95,9 +102,8 @@ namespace RuleSchema.Core.Services
                 }
             }
 
-            // Clear existing collections if needed
-            await _repository.GetCollection<RuleApiSchemaEndpoint>().DeleteManyAsync(Builders<RuleApiSchemaEndpoint>.Filter.Empty);
-            await _repository.GetCollection<RuleApiSchemaSecurityRequirement>().DeleteManyAsync(Builders<RuleApiSchemaSecurityRequirement>.Filter.Empty);
+            var schemes = new List<RuleApiSchemaSecurityRequirement>();
+            var endpoints = new List<RuleApiSchemaEndpoint>();
             _securitySchemeCache.Clear();
 
             // Process security schemes
@@ -141,8 +147,8 @@ namespace RuleSchema.Core.Services
                         }
                     }
 
-                    // Store the scheme in MongoDB
-                    await _repository.GetCollection<RuleApiSchemaSecurityRequirement>().InsertOneAsync(scheme);
+                    // Keep the scheme to store it in MongoDB
+                    schemes.Add(scheme);
 
                     // Cache the scheme for later reference
                     _securitySchemeCache[securityScheme.Key] = scheme;
@@ -196,7 +202,7 @@ namespace RuleSchema.Core.Services
                         // Extract schema type information
                         if (parameter.Schema != null)
                         {
-                            apiParameter.Schema = JsonConvert.SerializeObject(parameter.Schema);
+                            apiParameter.Schema = parameter.Schema.SerializeAsJson(OpenApiSpecVersion.OpenApi3_0);
 
                             // Store primitive type info for easier access
                             if (parameter.Schema.Type != null)
@@ -229,7 +235,7 @@ namespace RuleSchema.Core.Services
                                 // Extract schema type information
                                 if (parameter.Schema != null)
                                 {
-                                    apiParameter.Schema = JsonConvert.SerializeObject(parameter.Schema);
+                                    apiParameter.Schema = parameter.Schema.SerializeAsJson(OpenApiSpecVersion.OpenApi3_0);
 
                                     // Store primitive type info for easier access
                                     if (parameter.Schema.Type != null)
@@ -334,11 +340,17 @@ namespace RuleSchema.Core.Services
                         }
                     }
 
-                    // Store the endpoint in MongoDB
-                    await _repository.GetCollection<RuleApiSchemaEndpoint>().InsertOneAsync(endpoint);
+                    // Keep the endpoint to store it in MongoDB
+                    endpoints.Add(endpoint);
                     endpointCount++;
                 }
             }
+
+            // Clear existing collections if needed, once the whole document has been read
+            await _repository.GetCollection<RuleApiSchemaEndpoint>().DeleteManyAsync(Builders<RuleApiSchemaEndpoint>.Filter.Empty);
+            await _repository.GetCollection<RuleApiSchemaSecurityRequirement>().DeleteManyAsync(Builders<RuleApiSchemaSecurityRequirement>.Filter.Empty);
+            await _repository.InsertManyAsync(schemes);
+            await _repository.InsertManyAsync(endpoints);
 
             return endpointCount;
         }
@@ -370,8 +382,6 @@ namespace RuleSchema.Core.Services
         {
             // 1) Parse the JSON text into a JsonDocument
             List<RuleApiSchemaModel>? rawSchemas = new List<RuleApiSchemaModel>();
-
-            await _repository.GetCollection<RuleApiSchemaModel>().DeleteManyAsync(Builders<RuleApiSchemaModel>.Filter.Empty);
 
             using var doc = JsonDocument.Parse(openApiJson);
 
@@ -443,6 +453,7 @@ namespace RuleSchema.Core.Services
                     }
                 }
 
+                await _repository.GetCollection<RuleApiSchemaModel>().DeleteManyAsync(Builders<RuleApiSchemaModel>.Filter.Empty);
                 await _repository.InsertManyAsync(rawSchemas);
             }
             catch (JsonException ex)

@@ -34,17 +34,19 @@ public class RuleSchemaHelperService
         var operationId = command.OperationId;
         var parameters = command.Parameters;
 
-         // Create endpoint log 
+        // Find the endpoint in MongoDB
+        var endpoint = await GetEndpointByOperationIdAsync(operationId);
+
+         // Create endpoint log, with the values of credentials hidden
         var endpointLog = new RuleApiEndpointLog(){
             ItemId = Guid.NewGuid().ToString(),
             CreateDate = DateTime.UtcNow,
             OpenRationId = operationId,
-            Parameters = JsonConvert.SerializeObject(parameters)
+            Parameters = JsonConvert.SerializeObject(parameters?.ToDictionary(p => p.Key, p =>
+                p.Key is "password" or "token" || endpoint?.SecurityRequirements.Any(s => s.Name == p.Key) == true ? "***" : p.Value))
         };
         await _advanceRuleMongoRepository.InsertOneAsync(endpointLog);
        
-        // Find the endpoint in MongoDB
-        var endpoint = await GetEndpointByOperationIdAsync(operationId);
         if (endpoint == null)
         {
             throw new Exception($"Endpoint with operation ID '{operationId}' not found.");
@@ -66,7 +68,7 @@ public class RuleSchemaHelperService
         {
             if (parameters.TryGetValue(param.Name, out var value))
             {
-                url = url.Replace($"{{{param.Name}}}", Uri.EscapeDataString(value.ToString() ?? string.Empty));
+                url = url.Replace($"{{{param.Name}}}", Uri.EscapeDataString(value?.ToString() ?? string.Empty));
             }
             else if (param.Required)
             {
@@ -100,7 +102,7 @@ public class RuleSchemaHelperService
         {
             if (parameters.TryGetValue(param.Name, out var value))
             {
-                request.AddQueryParameter(param.Name, value.ToString() ?? string.Empty);
+                request.AddQueryParameter(param.Name, value?.ToString() ?? string.Empty);
             }
             else if (param.Required)
             {
@@ -113,7 +115,7 @@ public class RuleSchemaHelperService
         {
             if (parameters.TryGetValue(param.Name, out var value))
             {
-                request.AddHeader(param.Name, value.ToString() ?? string.Empty);
+                request.AddHeader(param.Name, value?.ToString() ?? string.Empty);
             }
             else if (param.Required)
             {
@@ -126,7 +128,7 @@ public class RuleSchemaHelperService
         {
             if (parameters.TryGetValue(param.Name, out var value))
             {
-                request.AddCookie(param.Name, value.ToString() ?? string.Empty);
+                request.AddCookie(param.Name, value?.ToString() ?? string.Empty);
             }
             else if (param.Required)
             {
@@ -145,15 +147,15 @@ public class RuleSchemaHelperService
                 {
                     if (securityReq.In == "header")
                     {
-                        request.AddHeader(securityReq.Name, apiKey.ToString() ?? string.Empty);
+                        request.AddHeader(securityReq.Name, apiKey?.ToString() ?? string.Empty);
                     }
                     else if (securityReq.In == "query")
                     {
-                        request.AddQueryParameter(securityReq.Name, apiKey.ToString() ?? string.Empty);
+                        request.AddQueryParameter(securityReq.Name, apiKey?.ToString() ?? string.Empty);
                     }
                     else if (securityReq.In == "cookie")
                     {
-                        request.AddCookie(securityReq.Name, apiKey.ToString() ?? string.Empty);
+                        request.AddCookie(securityReq.Name, apiKey?.ToString() ?? string.Empty);
                     }
                 }
             }
@@ -262,10 +264,10 @@ public class RuleSchemaHelperService
 
             try {
                 var errorObj = JsonConvert.DeserializeObject<dynamic>(response.Content);
-                throw new Exception($"API call failed with status code {response.StatusCode}: {errorObj}");
+                throw new Exception($"API call failed with status code {response.StatusCode}: {errorObj ?? response.ErrorMessage}");
                 
             }
-            catch
+            catch (Exception exception) when (exception is JsonException or ArgumentNullException)
             {
                 
                 throw new Exception($"API call failed with status code {response.StatusCode}: {response.ErrorMessage}");
@@ -319,7 +321,7 @@ public class RuleSchemaHelperService
 
                     if (openApiparameter.Schema != null)
                     {
-                        parameter.Schema = JsonConvert.SerializeObject(openApiparameter.Schema);
+                        parameter.Schema = openApiparameter.Schema.SerializeAsJson(OpenApiSpecVersion.OpenApi3_0);
                         if (openApiparameter.Schema.Type != null)
                         {
                             parameter.Type = openApiparameter.Schema.Type;
@@ -348,7 +350,7 @@ public class RuleSchemaHelperService
 
                             if (parameter.Schema != null)
                             {
-                                parameterObj.Schema = JsonConvert.SerializeObject(parameter.Schema);
+                                parameterObj.Schema = parameter.Schema.SerializeAsJson(OpenApiSpecVersion.OpenApi3_0);
                                 if (parameter.Schema.Type != null)
                                 {
                                     parameterObj.Type = parameter.Schema.Type;
@@ -559,7 +561,7 @@ public class RuleSchemaHelperService
             // Replace server variables with defaults
             if (url.Contains('{'))
             {
-                foreach (var variable in openApiDocument.Servers[0].Variables)
+                foreach (var variable in server.Variables)
                 {
                     var placeholder = $"{{{variable.Key}}}";
                     var defaultValue = variable.Value.Default;

@@ -12,5 +12,11 @@ namespace AdvanceRule.Core.Services
                 return configuration["DatabaseName"];
             }
         }
+
+        public bool IsAllowedDocumentUrl(string url)
+        {
+            return Uri.TryCreate(url, UriKind.Absolute, out var uri) &&
+                   (configuration.GetSection("AllowedDocumentHosts").Get<string[]>() ?? []).Contains(uri.Host, StringComparer.OrdinalIgnoreCase);
+        }
     }
 }

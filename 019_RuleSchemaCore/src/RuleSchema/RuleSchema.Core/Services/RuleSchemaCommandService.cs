@@ -22,11 +22,13 @@ namespace RuleSchema.Core.Services
 
         private readonly IAdvanceRuleMongoRepository _repository;
         private readonly RuleSchemaHelperService _helperService;
+        private readonly IBusinessConfiguration _businessConfiguration;
 
-        public RuleSchemaCommandService(ILogger<OpenApiParserService> logger, IAdvanceRuleMongoRepository repository, RuleSchemaHelperService helperService)
+        public RuleSchemaCommandService(ILogger<OpenApiParserService> logger, IAdvanceRuleMongoRepository repository, RuleSchemaHelperService helperService, IBusinessConfiguration businessConfiguration)
         {
             _repository = repository;
             _helperService = helperService;
+            _businessConfiguration = businessConfiguration;
         }
 
 
@@ -42,6 +44,11 @@ namespace RuleSchema.Core.Services
             if (string.IsNullOrEmpty(command.DocumentUrl))
             {
                 businessResponse.AddErrorMessage("DOCUMENT_URL_IS_EMPTY", "DocumentUrl is empty");
+                return businessResponse;
+            }
+            if (!_businessConfiguration.IsAllowedDocumentUrl(command.DocumentUrl))
+            {
+                businessResponse.AddErrorMessage("DOCUMENT_URL_NOT_ALLOWED", "DocumentUrl host is not allowed");
                 return businessResponse;
             }
             try
@@ -100,6 +107,11 @@ namespace RuleSchema.Core.Services
                 businessResponse.AddErrorMessage("DOCUMENT_URL_IS_EMPTY", "DocumentUrl is empty");
                 return businessResponse;
             }
+            if (!_businessConfiguration.IsAllowedDocumentUrl(command.DocumentUrl))
+            {
+                businessResponse.AddErrorMessage("DOCUMENT_URL_NOT_ALLOWED", "DocumentUrl host is not allowed");
+                return businessResponse;
+            }
             if (string.IsNullOrEmpty(command.SchemaItemId))
             {
                 businessResponse.AddErrorMessage("SCHEMA_ITEM_ID_IS_EMPTY", "Schema ItemId is empty");
@@ -124,6 +136,15 @@ namespace RuleSchema.Core.Services
                     return businessResponse;
                 }
 
+                var ruleApiSchemaEndpoints = _helperService.GetApiSchemaEndpoints(openApiDocument);
+                ruleApiSchemaEndpoints.ForEach(item => item.RuleApiSchemaItemId = existingSchema.ItemId);
+
+                var ruleApiSchemaSecurityRequirements = _helperService.GetApiSchemaSecurityRequirements(openApiDocument);
+                ruleApiSchemaSecurityRequirements.ForEach(item => item.RuleApiSchemaItemId = existingSchema.ItemId);
+
+                var ruleApiSchemaModels = _helperService.GetRuleApiSchemaModels(openApiDocument);
+                ruleApiSchemaModels.ForEach(item => item.RuleApiSchemaItemId = existingSchema.ItemId);
+
                 var updates = Builders<RuleApiSchema>.Update
                     .Set(x => x.LastUpdateDate, DateTime.UtcNow)
                     .Set(x => x.SchemaJsonUrl, command.DocumentUrl)
@@ -139,16 +160,6 @@ namespace RuleSchema.Core.Services
                     _repository.DeleteManyAsync<RuleApiSchemaSecurityRequirement>(x => x.RuleApiSchemaItemId == command.SchemaItemId),
                     _repository.DeleteManyAsync<RuleApiSchemaModel>(x => x.RuleApiSchemaItemId == command.SchemaItemId)
                     );
-
-
-                var ruleApiSchemaEndpoints = _helperService.GetApiSchemaEndpoints(openApiDocument);
-                ruleApiSchemaEndpoints.ForEach(item => item.RuleApiSchemaItemId = existingSchema.ItemId);
-
-                var ruleApiSchemaSecurityRequirements = _helperService.GetApiSchemaSecurityRequirements(openApiDocument);
-                ruleApiSchemaSecurityRequirements.ForEach(item => item.RuleApiSchemaItemId = existingSchema.ItemId);
-
-                var ruleApiSchemaModels = _helperService.GetRuleApiSchemaModels(openApiDocument);
-                ruleApiSchemaModels.ForEach(item => item.RuleApiSchemaItemId = existingSchema.ItemId);
 
                 await Task.WhenAll(
                       _repository.InsertManyAsync<RuleApiSchemaEndpoint>(ruleApiSchemaEndpoints),
