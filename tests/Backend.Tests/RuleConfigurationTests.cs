@@ -227,7 +227,7 @@ public class RuleConfigurationTests(App app) : IClassFixture<App>
 
         Assert.Equal(["Paged3", "Paged2"], page.GetProperty("data").EnumerateArray().Select(x => x.GetProperty("attributeId").GetString()));
         Assert.Equal((5, 3, 3, 4), (page.GetProperty("totalCount").GetInt32(), page.GetProperty("totalPage").GetInt32(), page.GetProperty("from").GetInt32(), page.GetProperty("to").GetInt32()));
-        Assert.Equal((1, 1000, 5), (clamped.GetProperty("pageNumber").GetInt32(), clamped.GetProperty("pageSize").GetInt32(), clamped.GetProperty("data").GetArrayLength()));
+        Assert.Equal((1, 1000, 5, 5), (clamped.GetProperty("pageNumber").GetInt32(), clamped.GetProperty("pageSize").GetInt32(), clamped.GetProperty("data").GetArrayLength(), clamped.GetProperty("to").GetInt32()));
         Assert.Equal(1000, smallest.GetProperty("pageSize").GetInt32());
     }
 

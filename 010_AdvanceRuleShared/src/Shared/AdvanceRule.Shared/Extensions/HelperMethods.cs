@@ -134,6 +134,21 @@ public static class HelperMethods
         return false;
     }
 
+    /// <summary>
+    /// The service type that the implementation is registered under: the service itself, or the closed form of the
+    /// open generic service that the implementation, one of its interfaces or one of its base types is.
+    /// </summary>
+    private static Type GetServiceType(Type service, Type implementation)
+    {
+        if (!service.IsGenericType)
+            return service;
+
+        var candidates = implementation.GetInterfaces().ToList();
+        for (var type = implementation; type != null; type = type.BaseType)
+            candidates.Add(type);
+        return candidates.First(type => IsGenericImplementationOf(type, service));
+    }
+
     private static IEnumerable<Type> GetTypesFromAssembly(Assembly assembly)
     {
         return assembly.GetTypes();
@@ -154,7 +169,7 @@ public static class HelperMethods
                      .Where(param1 => ServiceIsAssignableFromImplementation(openGenericServiceType, param1.type) && NotASaga(param1.type))
                      .Select(param1 => param1.type))
         {
-            services.AddScoped(result.GetTypeInfo().ImplementedInterfaces.First(), result);
+            services.AddScoped(GetServiceType(openGenericServiceType, result), result);
         }
     }
     private static void RegisterCollectionSingleTon(this IServiceCollection services, Type openGenericServiceType,
@@ -168,7 +183,7 @@ public static class HelperMethods
                      .Where(param1 => ServiceIsAssignableFromImplementation(openGenericServiceType, param1.type) && NotASaga(param1.type))
                 .Select(param1 => param1.type))
         {
-            services.AddSingleton(result.GetTypeInfo().ImplementedInterfaces.First(), result);
+            services.AddSingleton(GetServiceType(openGenericServiceType, result), result);
         }
     }
 
@@ -248,7 +263,7 @@ public static class HelperMethods
             PageNumber = pageNumber,
             PageSize = pageSize,
             From = pageNumber == 1 ? 1 : ((pageNumber - 1) * pageSize) + 1,
-            To = pageNumber == 1 ? pageSize : pageNumber * pageSize
+            To = Math.Min(pageNumber == 1 ? pageSize : pageNumber * pageSize, totalCount)
         };
     }
 
