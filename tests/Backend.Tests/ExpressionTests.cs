@@ -21,11 +21,15 @@ public class ExpressionTests(App app) : IClassFixture<App>
     {
         await app.SaveAttribute("Base", Formula("b1", null, "10"));
         await app.SaveAttribute("Rate");
+        await app.SaveAttribute("trueBase");
+        await app.SaveAttribute("nullBase");
 
         var valid = await app.Post("/Expression/ValidateExpression", new { Expression = "Base * 2", InContextOf = "Rate" });
+        var named = await app.Post("/Expression/ValidateExpression", new { Expression = "trueBase + nullBase", InContextOf = "Rate" });
         var invalid = await app.Post("/Expression/ValidateExpression", new { Expression = "Unknown * 2", InContextOf = "Rate" });
 
         Assert.True(valid.GetProperty("success").GetBoolean());
+        Assert.True(named.GetProperty("success").GetBoolean());
         Assert.Equal("INVALID_EXPRESSION", invalid.GetProperty("errorMessages")[0].GetProperty("key").GetString());
     }
 

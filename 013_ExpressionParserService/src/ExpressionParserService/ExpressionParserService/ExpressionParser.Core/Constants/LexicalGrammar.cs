@@ -38,7 +38,7 @@ public static partial class LexicalGrammar
     [GeneratedRegex(@"^\d+")]
     private static partial Regex NumberRegex();
 
-    [GeneratedRegex(@"^(true|false)")]
+    [GeneratedRegex(@"^(true|false)\b")]
     private static partial Regex BooleanRegex();
 
     [GeneratedRegex(@"^\.")]
@@ -50,7 +50,7 @@ public static partial class LexicalGrammar
     [GeneratedRegex(@"^(==|<=|>=|!=|>|<)")]
     private static partial Regex ComparisionOperatorRegex();
 
-    [GeneratedRegex(@"^(Null|NULL|null)")]
+    [GeneratedRegex(@"^(Null|NULL|null)\b")]
     private static partial Regex NullValueRegex();
 
     [GeneratedRegex(@"^(&&|\|\|)")]

@@ -22,12 +22,13 @@ namespace ExpressionParser.Model.ExpressionModels
         {
             try
             {
-                _ruleSchemaCommandService.CallEndpoint(new CallEndpointCommand() {OperationId = functionId});
+                _ruleSchemaCommandService.CallEndpoint(new CallEndpointCommand() {OperationId = functionId}).GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {
-                // Handle exceptions and log errors
+                // Log errors and let the caller know the function failed
                 Console.WriteLine(ex);
+                throw;
             }
 
             return expression != null ? expression.Calculate() : new ExpNull().Calculate();

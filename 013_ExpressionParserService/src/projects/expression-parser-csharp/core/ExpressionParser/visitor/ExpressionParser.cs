@@ -45,7 +45,7 @@ public class ExpressionParser
             return;
         }
         var newExpr = "";
-        var equalRegex = @"(?<![=<>!])=(?!=)";
+        var equalRegex = @"(?<![=<>!])=(?!=)(?=(?:[^""']|""[^""]*""|'[^']*')*$)";
         var parts = Regex.Split(expr, equalRegex);
         if (parts.Length == 2)
         {
