@@ -24,7 +24,7 @@ namespace AdvanceRule.Validators.CommandValidators
                 .Matches(BusinessConstants.AttributeIdPattern).WithMessage("VARIABLE_ID_INVALID_FORMAT");
 
             RuleFor(x => x.ObritecContractTypes)
-            .Must(x => x.Count > 0).WithMessage("VARIABLE_CONTRACT_TYPE_MUST_BE_SELECTED");
+            .Must(x => x != null && x.Count > 0).WithMessage("VARIABLE_CONTRACT_TYPE_MUST_BE_SELECTED");
 
             RuleFor(x => x)
                 .MustAsync(ShouldNotMatchExistingAttributeId).WithMessage("ATTRIBUTE_ID_EXISTS");

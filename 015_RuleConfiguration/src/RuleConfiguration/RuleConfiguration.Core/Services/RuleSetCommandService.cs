@@ -86,7 +86,7 @@ namespace RuleConfiguration.Core.Services
 
                 var updateDef = Builders<RuleConfigurationSet>.Update
                         .Set(x => x.Name, command.Name ?? existingRuleSet.Name)
-                        .Set(x => x.Description, command.Description)
+                        .Set(x => x.Description, command.Description ?? existingRuleSet.Description)
                         .Set(x => x.SchemaItemIds, command.SchemaItemIds ?? existingRuleSet.SchemaItemIds)
                         ;
                 await _repository.UpdateOneAsync(Builders<RuleConfigurationSet>.Filter.Eq(x => x.ItemId, command.RuleSetItemId), updateDef);
