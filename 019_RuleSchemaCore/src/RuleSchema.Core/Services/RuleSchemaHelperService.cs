@@ -37,7 +37,7 @@ public class RuleSchemaHelperService
         // Find the endpoint in MongoDB
         var endpoint = await GetEndpointByOperationIdAsync(operationId);
 
-         // Create endpoint log, with the values of credentials hidden
+        // Create endpoint log, with the values of credentials hidden
         var endpointLog = new RuleApiEndpointLog(){
             ItemId = Guid.NewGuid().ToString(),
             CreateDate = DateTime.UtcNow,
