@@ -52,7 +52,7 @@ public sealed class FakeApi : IDisposable
         }
     }
 
-    /// <summary>Parameters from the operation and its path item (their schemas references), two content types, a generated
+    /// <summary>Parameters from the operation and its path item (with schemas by reference), two content types, a generated
     /// operation id, an API key, a server variable, and schema fields of several types.</summary>
     public const string Quotes = """
         {
