@@ -76,9 +76,9 @@ public class ExpressionParser
     private ExpressionNode Program()
     {
         var e = ParseLogicalExpression();
-        if (_lexer.GetCurrentToken().TokenKind != "EOL")
+        if (_lexer.GetCurrentToken().TokenKind != TokenType.EndOfLine)
         {
-            throw new ExpressionSyntaxError($"Unexpected {_lexer.GetCurrentToken().value} at position {_lexer.LastTokenStartPosition}");
+            throw new ExpressionSyntaxError($"Unexpected {_lexer.GetCurrentToken().Value} at position {_lexer.LastTokenStartPosition}");
         }
         return e;
     }
@@ -90,10 +90,10 @@ public class ExpressionParser
     {
         var left = ParseComparisonExpression();
 
-        while (_lexer.GetCurrentToken().TokenKind == "LOGICOP")
+        while (_lexer.GetCurrentToken().TokenKind == TokenType.LogicalOperator)
         {
-            var op = _lexer.GetCurrentToken().value;
-            _lexer.Eat("LOGICOP");
+            var op = _lexer.GetCurrentToken().Value;
+            _lexer.Eat(TokenType.LogicalOperator);
             var right = ParseComparisonExpression();
             left = new ExpLogicalOperation(left, right, op);
         }
@@ -103,10 +103,10 @@ public class ExpressionParser
     private ExpressionNode ParseComparisonExpression()
     {
         var e1 = ParseArithmeticExpression();
-        while (_lexer.GetCurrentToken().TokenKind == "COMPROP")
+        while (_lexer.GetCurrentToken().TokenKind == TokenType.ComparisionOperator)
         {
-            var op = _lexer.GetCurrentToken().value;
-            _lexer.Eat("COMPROP");
+            var op = _lexer.GetCurrentToken().Value;
+            _lexer.Eat(TokenType.ComparisionOperator);
             var e2 = ParseArithmeticExpression();
             e1 = new ExpComparisionOperation(e1, e2, op);
         }
@@ -117,12 +117,12 @@ public class ExpressionParser
     private ExpressionNode ParseArithmeticExpression()
     {
         var node = ParseTerm();
-        while (_lexer.GetCurrentToken().TokenKind == "ARITHOP" && (_lexer.GetCurrentToken().value == "+" || _lexer.GetCurrentToken().value == "-"))
+        while (_lexer.GetCurrentToken().TokenKind == TokenType.ArithmeticOperator && (_lexer.GetCurrentToken().Value == "+" || _lexer.GetCurrentToken().Value == "-"))
         {
             var token = _lexer.GetCurrentToken();
-            _lexer.Eat("ARITHOP");
+            _lexer.Eat(TokenType.ArithmeticOperator);
             var newNode = ParseTerm();
-            node = new ExpArithmeticOperation(node, newNode, token.value);
+            node = new ExpArithmeticOperation(node, newNode, token.Value);
         }
 
         return node;
@@ -131,12 +131,12 @@ public class ExpressionParser
     private ExpressionNode ParseTerm()
     {
         var node = ParseFactor();
-        while (_lexer.GetCurrentToken().TokenKind == "ARITHOP" && (_lexer.GetCurrentToken().value == "*" || _lexer.GetCurrentToken().value == "/"))
+        while (_lexer.GetCurrentToken().TokenKind == TokenType.ArithmeticOperator && (_lexer.GetCurrentToken().Value == "*" || _lexer.GetCurrentToken().Value == "/"))
         {
             var token = _lexer.GetCurrentToken();
-            _lexer.Eat("ARITHOP");
+            _lexer.Eat(TokenType.ArithmeticOperator);
             var newnode = ParseFactor();
-            node = new ExpArithmeticOperation(node, newnode, token.value);
+            node = new ExpArithmeticOperation(node, newnode, token.Value);
         }
 
         return node;
@@ -147,66 +147,66 @@ public class ExpressionParser
         var token = _lexer.GetCurrentToken();
         switch (token.TokenKind)
         {
-            case "NUMBER":
-                var numberWhole = _lexer.GetCurrentToken().value;
+            case TokenType.Number:
+                var numberWhole = _lexer.GetCurrentToken().Value;
                 var numberDecimal = "";
-                _lexer.Eat("NUMBER");
-                if (_lexer.GetCurrentToken().TokenKind == "DOT")
+                _lexer.Eat(TokenType.Number);
+                if (_lexer.GetCurrentToken().TokenKind == TokenType.Dot)
                 {
-                    _lexer.Eat("DOT");
-                    if (_lexer.GetCurrentToken().TokenKind != "NUMBER")
+                    _lexer.Eat(TokenType.Dot);
+                    if (_lexer.GetCurrentToken().TokenKind != TokenType.Number)
                     {
                         throw new ExpressionSyntaxError($"Invalid Number input at {_lexer.LastTokenStartPosition}");
                     }
 
-                    numberDecimal = _lexer.GetCurrentToken().value;
-                    _lexer.Eat("NUMBER");
+                    numberDecimal = _lexer.GetCurrentToken().Value;
+                    _lexer.Eat(TokenType.Number);
                 }
 
                 return new ExpNumber(double.Parse(numberWhole + (numberDecimal.Length == 0 ? "" : "." + numberDecimal), CultureInfo.InvariantCulture));
-            case "STRING":
-                var identifier = _lexer.GetCurrentToken().value;
-                _lexer.Eat("STRING");
+            case TokenType.String:
+                var identifier = _lexer.GetCurrentToken().Value;
+                _lexer.Eat(TokenType.String);
                 return new ExpString(identifier);
-            case "BOOLEAN":
-                var identifier1 = _lexer.GetCurrentToken().value;
-                _lexer.Eat("BOOLEAN");
+            case TokenType.Boolean:
+                var identifier1 = _lexer.GetCurrentToken().Value;
+                _lexer.Eat(TokenType.Boolean);
                 return new ExpBool(identifier1 == "true");
-            case "ID":
-                var id = _lexer.GetCurrentToken().value;
-                _lexer.Eat("ID");
+            case TokenType.Id:
+                var id = _lexer.GetCurrentToken().Value;
+                _lexer.Eat(TokenType.Id);
                 ListOfIds.Add(id);
                 return new ExpId(id, AttributeValues,Collector, AllAttributes, _expFunctionFactory);
-            case "FUNCTION":
-                var funcName = _lexer.GetCurrentToken().value;
-                _lexer.Eat("FUNCTION");
+            case TokenType.Function:
+                var funcName = _lexer.GetCurrentToken().Value;
+                _lexer.Eat(TokenType.Function);
                 ExpressionNode? exp = null;
-                if (_lexer.GetCurrentToken().TokenKind != "RBR")
+                if (_lexer.GetCurrentToken().TokenKind != TokenType.RightBracket)
                 {
                     exp = ParseLogicalExpression();
                 }
 
-                _lexer.Eat("RBR");
+                _lexer.Eat(TokenType.RightBracket);
                 return _expFunctionFactory.Create(funcName.Substring(0, funcName.Length - 1), exp);
-            case "THIS":
-                _lexer.Eat("THIS");
+            case TokenType.This:
+                _lexer.Eat(TokenType.This);
                 ListOfIds.Add(AttributeThisForCurrentExpression);
                 return new ExpId(AttributeThisForCurrentExpression, AttributeValues, Collector, AllAttributes, _expFunctionFactory);
-            case "LBR":
-                _lexer.Eat("LBR");
+            case TokenType.LeftBracket:
+                _lexer.Eat(TokenType.LeftBracket);
                 var exp1 = ParseLogicalExpression();
-                _lexer.Eat("RBR");
+                _lexer.Eat(TokenType.RightBracket);
                 return exp1;
-            case "UNARYOP":
-                var op = _lexer.GetCurrentToken().value;
-                _lexer.Eat("UNARYOP");
+            case TokenType.UnaryOperator:
+                var op = _lexer.GetCurrentToken().Value;
+                _lexer.Eat(TokenType.UnaryOperator);
                 var factor = ParseFactor();
                 return new ExpUnary(factor);
-            case "NULLVALUE":
-                _lexer.Eat("NULLVALUE");
+            case TokenType.NullValue:
+                _lexer.Eat(TokenType.NullValue);
                 return new ExpNull();
             default:
-                throw new Exception($"Unexpected token: {token.value} at {_lexer.LastTokenStartPosition}");
+                throw new Exception($"Unexpected token: {token.Value} at {_lexer.LastTokenStartPosition}");
         }
     }
 

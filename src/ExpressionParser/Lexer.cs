@@ -11,7 +11,7 @@ public class Lexer
     public int LastTokenEndPosition = 0;
     public int CurrentTokenCount = 0;
 
-    public IToken GetCurrentToken()
+    public Token GetCurrentToken()
     {
         return _lookahead;
     }
@@ -38,11 +38,11 @@ public class Lexer
         return _cursor == _str.Length;
     }
 
-    private IToken GetNextToken()
+    private Token GetNextToken()
     {
         if (!_hasMoreToken())
         {
-            return new IToken { TokenKind = "EOL", value = "eol" };
+            return new Token { TokenKind = TokenType.EndOfLine, Value = "eol" };
         }
 
         var str = _str.Substring(_cursor);
@@ -55,14 +55,14 @@ public class Lexer
                 continue;
             }
 
-            if (type == "WHITESPACE")
+            if (type == TokenType.Whitespace)
             {
                 return GetNextToken();
             }
 
             LastTokenStartPosition = tokenStart;
             LastTokenEndPosition = _cursor;
-            return new IToken { TokenKind = type, value = tokenValue };
+            return new Token { TokenKind = type, Value = tokenValue };
         }
 
         LastTokenStartPosition = tokenStart;
@@ -81,9 +81,9 @@ public class Lexer
         return null;
     }
 
-    public IToken? Eat(string type)
+    public Token? Eat(string type)
     {
-        if (_lookahead.TokenKind == "NULL")
+        if (_lookahead.TokenKind == TokenType.Null)
         {
             throw new ExpressionSyntaxError("Invalid Syntax");
         }
@@ -100,5 +100,5 @@ public class Lexer
     }
 
     private string _str = "";
-    private IToken _lookahead = new IToken { TokenKind = "NULL", value = "null" };
+    private Token _lookahead = new Token { TokenKind = TokenType.Null, Value = "null" };
 }

@@ -1,29 +1,30 @@
-namespace ExpressionParser.Constants;
-
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
+using ExpressionParser.Model;
+
+namespace ExpressionParser.Constants;
 
 public static partial class LexicalGrammar
 {
     public static readonly List<(string type, Regex regex)> Grammar = new()
     {
-        ("WHITESPACE", WhitespaceRegex()),
-        ("STRING", DoubleQuoteStringRegex()),
-        ("STRING", SingleQuoteStringRegex()),
-        ("NUMBER", NumberRegex()),
-        ("DOT", DotRegex()),
-        ("BOOLEAN", BooleanRegex()),
-        ("ARITHOP", ArithmeticOperatorRegex()),
-        ("COMPROP", ComparisionOperatorRegex()),
-        ("LOGICOP", LogicalOperatorRegex()),
-        ("UNARYOP", UnaryOperatorRegex()),
-        ("ASSIGNOP", AssignmentOperatorRegex()),
-        ("NULLVALUE", NullValueRegex()),
-        ("THIS", ThisRegex()),
-        ("FUNCTION",FunctionRegex()),
-        ("ID", IdRegex()),
-        ("LBR", LeftBracketRegex()),
-        ("RBR", RightBracketRegex()),
+        (TokenType.Whitespace, WhitespaceRegex()),
+        (TokenType.String, DoubleQuoteStringRegex()),
+        (TokenType.String, SingleQuoteStringRegex()),
+        (TokenType.Number, NumberRegex()),
+        (TokenType.Dot, DotRegex()),
+        (TokenType.Boolean, BooleanRegex()),
+        (TokenType.ArithmeticOperator, ArithmeticOperatorRegex()),
+        (TokenType.ComparisionOperator, ComparisionOperatorRegex()),
+        (TokenType.LogicalOperator, LogicalOperatorRegex()),
+        (TokenType.UnaryOperator, UnaryOperatorRegex()),
+        (TokenType.AssignmentOperator, AssignmentOperatorRegex()),
+        (TokenType.NullValue, NullValueRegex()),
+        (TokenType.This, ThisRegex()),
+        (TokenType.Function,FunctionRegex()),
+        (TokenType.Id, IdRegex()),
+        (TokenType.LeftBracket, LeftBracketRegex()),
+        (TokenType.RightBracket, RightBracketRegex()),
     };
 
     [GeneratedRegex(@"^\s+")]

@@ -1,9 +1,9 @@
 namespace ExpressionParser.Model
 {
-    public class IToken
+    public class Token
     {
         public string TokenKind { get; set; }
 
-        public string value { get; set; }
+        public string Value { get; set; }
     }
 }
