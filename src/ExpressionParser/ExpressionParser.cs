@@ -135,8 +135,8 @@ public class ExpressionParser
         {
             var token = _lexer.GetCurrentToken();
             _lexer.Eat(TokenType.ArithmeticOperator);
-            var newnode = ParseFactor();
-            node = new ExpArithmeticOperation(node, newnode, token.Value);
+            var newNode = ParseFactor();
+            node = new ExpArithmeticOperation(node, newNode, token.Value);
         }
 
         return node;
@@ -165,13 +165,13 @@ public class ExpressionParser
 
                 return new ExpNumber(double.Parse(numberWhole + (numberDecimal.Length == 0 ? "" : "." + numberDecimal), CultureInfo.InvariantCulture));
             case TokenType.String:
-                var identifier = _lexer.GetCurrentToken().Value;
+                var text = _lexer.GetCurrentToken().Value;
                 _lexer.Eat(TokenType.String);
-                return new ExpString(identifier);
+                return new ExpString(text);
             case TokenType.Boolean:
-                var identifier1 = _lexer.GetCurrentToken().Value;
+                var boolean = _lexer.GetCurrentToken().Value;
                 _lexer.Eat(TokenType.Boolean);
-                return new ExpBool(identifier1 == "true");
+                return new ExpBool(boolean == "true");
             case TokenType.Id:
                 var id = _lexer.GetCurrentToken().Value;
                 _lexer.Eat(TokenType.Id);
@@ -198,7 +198,6 @@ public class ExpressionParser
                 _lexer.Eat(TokenType.RightBracket);
                 return exp1;
             case TokenType.UnaryOperator:
-                var op = _lexer.GetCurrentToken().Value;
                 _lexer.Eat(TokenType.UnaryOperator);
                 var factor = ParseFactor();
                 return new ExpUnary(factor);
@@ -229,9 +228,9 @@ public class ExpressionParser
     {
         var dependencyMap = new HashSet<string>();
         dependencyMap.Add(AttributeThisForCurrentExpression);
-        foreach (var mappedAttributeForParser in ListOfIds)
+        foreach (var id in ListOfIds)
         {
-            _checkDependencyForAttr(mappedAttributeForParser, dependencyMap);
+            _checkDependencyForAttr(id, dependencyMap);
         }
     }
 

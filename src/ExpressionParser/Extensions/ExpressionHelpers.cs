@@ -14,18 +14,15 @@ namespace ExpressionParser.Extensions
             switch (val.Type)
             {
                 case Model.ValueType.Boolean:
-                    dynamic bool_val = Convert.ToBoolean(val.Value);
-                    return bool_val;
+                    return Convert.ToBoolean(val.Value);
                    
                   
                 case Model.ValueType.String:
-                    dynamic str_val=val.Value.ToString();
-                    return str_val; 
+                    return val.Value.ToString();
 
 
                 case Model.ValueType.Number:
-                    dynamic num_val=Convert.ToDouble(val.Value);
-                    return num_val;
+                    return Convert.ToDouble(val.Value);
 
                 case Model.ValueType.Null:
                     return null;

@@ -76,9 +76,9 @@ public class ExpressionService
         }
 
         //Get FieldEntries from rule schema model:
-        var el = await Repository.GetItemsAsync<RuleApiSchemaModel>(Builders<RuleApiSchemaModel>.Filter.Empty);
-        IEnumerable<FieldEntry> allFields = el
-            .SelectMany(el => el.Fields)
+        var schemaModels = await Repository.GetItemsAsync<RuleApiSchemaModel>(Builders<RuleApiSchemaModel>.Filter.Empty);
+        IEnumerable<FieldEntry> allFields = schemaModels
+            .SelectMany(model => model.Fields)
             .Where(field => BusinessConstants.AllowSchemaFields.Contains(field.Type));
 
         List<MappedAttributeForParser> mappedAttributesList = [];

@@ -6,11 +6,7 @@ using System.Linq;
 
 namespace ExpressionParser.Extensions.Mappers
 {
-    using Expression.Core.Model;
     using AdvanceRule.Entities.Rule;
-
-    using System;
-    using System.Linq;
 
     public static class ExpressionAttributeMapper
     {

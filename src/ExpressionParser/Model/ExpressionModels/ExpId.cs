@@ -38,8 +38,7 @@ namespace ExpressionParser.Model.ExpressionModels
             if (attribute == null) //get from Values as the value without calc
             {
                 valueWithTypes.TryGetValue(id, out ValueWithType value);
-                var str = value?.GetValue() ?? new ExpNull().Calculate();
-                return str;
+                return value?.GetValue() ?? new ExpNull().Calculate();
             }
 
             var expressions = attribute.ValueCalculationExpressions;
@@ -93,8 +92,7 @@ namespace ExpressionParser.Model.ExpressionModels
 
         public override bool Validate()
         {
-            var x1 = allAttributes.FirstOrDefault(attr => attr.AttributeId == id);
-            return x1 != null;
+            return allAttributes.FirstOrDefault(attr => attr.AttributeId == id) != null;
         }
 
         private object GetExpressionValue(string expression)
@@ -107,9 +105,7 @@ namespace ExpressionParser.Model.ExpressionModels
                 AttributeValues = valueWithTypes
             };
             parser.ParseExpression(expression);
-            object valueFromExpression = parser.GetCalculatedValue();
-
-            return valueFromExpression;
+            return parser.GetCalculatedValue();
         }
     }
 }
