@@ -270,7 +270,7 @@ namespace RuleSchema.Core.Services
                             {
                                 endpoint.RequestBody.Schema = requestContent.Schema!.SerializeAsJson(OpenApiSpecVersion.OpenApi3_0);
                             }
-                            catch (Exception? e)
+                            catch (Exception e)
                             {
                                 Console.WriteLine(e);
                             }
@@ -302,7 +302,7 @@ namespace RuleSchema.Core.Services
                                 {
                                     apiResponse.Schema = content.Schema.SerializeAsJson(OpenApiSpecVersion.OpenApi3_0);
                                 }
-                                catch (Exception? e)
+                                catch (Exception e)
                                 {
                                     Console.WriteLine(e);
                                 }
@@ -380,24 +380,24 @@ namespace RuleSchema.Core.Services
 
         private async Task ConvertOpenApiComponentsToGenericSchemas(string openApiJson)
         {
-            // 1) Parse the JSON text into a JsonDocument
+            // Parse the JSON text into a JsonDocument
             List<RuleApiSchemaModel>? rawSchemas = new List<RuleApiSchemaModel>();
 
             using var doc = JsonDocument.Parse(openApiJson);
 
             try
             {
-                // 2) Navigate to "components" → "schemas"
+                // Navigate to "components" → "schemas"
                 if (doc.RootElement.TryGetProperty("components", out var components) &&
                     components.TryGetProperty("schemas", out var schemas))
                 {
-                    // 3) For each property in "schemas" (each named schema)
+                    // For each property in "schemas" (each named schema)
                     foreach (var schemaProp in schemas.EnumerateObject())
                     {
                         string schemaName = schemaProp.Name;
                         JsonElement schemaValue = schemaProp.Value;
 
-                        // 4) Create the generic model object
+                        // Create the generic model object
                         var model = new RuleApiSchemaModel
                         {
                             ItemId = Guid.NewGuid().ToString(),
@@ -405,22 +405,22 @@ namespace RuleSchema.Core.Services
                             Fields = new List<FieldEntry>()
                         };
 
-                        // 5) Navigate to "properties" (inside each schema)
+                        // Navigate to "properties" (inside each schema)
                         if (schemaValue.TryGetProperty("properties", out var propsElement))
                         {
-                            // 6) Enumerate each property under "properties"
+                            // Enumerate each property under "properties"
                             foreach (var fieldProp in propsElement.EnumerateObject())
                             {
                                 // Defaults
                                 var type = "object";
                                 string? reference = null;
 
-                                // 7) If property has a "type", use that
+                                // If property has a "type", use that
                                 if (fieldProp.Value.TryGetProperty("type", out var typeElement))
                                 {
                                     type = typeElement.GetString() ?? "object";
                                 }
-                                // 8) Otherwise, check for "$ref"
+                                // Otherwise, check for "$ref"
                                 else if (fieldProp.Value.TryGetProperty("$ref", out var refElement))
                                 {
                                     type = "reference";
@@ -434,7 +434,7 @@ namespace RuleSchema.Core.Services
                                     }
                                 }
 
-                                // 9) Add to the FieldEntries list
+                                // Add to the FieldEntries list
                                 model.Fields.Add(new FieldEntry
                                 {
                                     FieldName = fieldProp.Name,
@@ -448,7 +448,7 @@ namespace RuleSchema.Core.Services
                             }
                         }
 
-                        // 10) Add this model into our list
+                        // Add this model into our list
                         rawSchemas.Add(model);
                     }
                 }

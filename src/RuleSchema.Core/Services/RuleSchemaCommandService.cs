@@ -24,7 +24,7 @@ namespace RuleSchema.Core.Services
         private readonly RuleSchemaHelperService _helperService;
         private readonly IBusinessConfiguration _businessConfiguration;
 
-        public RuleSchemaCommandService(ILogger<OpenApiParserService> logger, IAdvanceRuleMongoRepository repository, RuleSchemaHelperService helperService, IBusinessConfiguration businessConfiguration)
+        public RuleSchemaCommandService(ILogger<RuleSchemaCommandService> logger, IAdvanceRuleMongoRepository repository, RuleSchemaHelperService helperService, IBusinessConfiguration businessConfiguration)
         {
             _repository = repository;
             _helperService = helperService;
@@ -194,12 +194,10 @@ namespace RuleSchema.Core.Services
 
         public async Task<BusinessResponse> ClearApiSpec()
         {
-            var res = new BusinessResponse();
-
             await _repository.GetCollection<RuleApiSchemaModel>().DeleteManyAsync(Builders<RuleApiSchemaModel>.Filter.Empty, default);
             await _repository.GetCollection<RuleApiSchemaEndpoint>().DeleteManyAsync(Builders<RuleApiSchemaEndpoint>.Filter.Empty, default);
 
-            return res;
+            return new BusinessResponse();
         }
     }
 }

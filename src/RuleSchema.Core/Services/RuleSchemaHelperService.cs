@@ -16,7 +16,7 @@ namespace RuleSchema.Core.Services;
 public class RuleSchemaHelperService
 {
     private readonly IAdvanceRuleMongoRepository _advanceRuleMongoRepository;
-    public RuleSchemaHelperService(ILogger<OpenApiParserService> logger, IAdvanceRuleMongoRepository repository)
+    public RuleSchemaHelperService(ILogger<RuleSchemaHelperService> logger, IAdvanceRuleMongoRepository repository)
     {
         _advanceRuleMongoRepository = repository;
     }
@@ -308,24 +308,24 @@ public class RuleSchemaHelperService
                     Tags = op.Tags?.Select(t => t.Name).ToArray() ?? Array.Empty<string>()
                 };
 
-                foreach (var openApiparameter in op.Parameters)
+                foreach (var openApiParameter in op.Parameters)
                 {
                     var parameter = new ApiParameter()
                     {
-                        Name = openApiparameter.Name,
-                        In = openApiparameter.In.ToString().ToLower(),
-                        Required = openApiparameter.Required,
-                        Description = openApiparameter.Description,
-                        AllowEmptyValue = openApiparameter.AllowEmptyValue,
+                        Name = openApiParameter.Name,
+                        In = openApiParameter.In.ToString().ToLower(),
+                        Required = openApiParameter.Required,
+                        Description = openApiParameter.Description,
+                        AllowEmptyValue = openApiParameter.AllowEmptyValue,
                     };
 
-                    if (openApiparameter.Schema != null)
+                    if (openApiParameter.Schema != null)
                     {
-                        parameter.Schema = openApiparameter.Schema.SerializeAsJson(OpenApiSpecVersion.OpenApi3_0);
-                        if (openApiparameter.Schema.Type != null)
+                        parameter.Schema = openApiParameter.Schema.SerializeAsJson(OpenApiSpecVersion.OpenApi3_0);
+                        if (openApiParameter.Schema.Type != null)
                         {
-                            parameter.Type = openApiparameter.Schema.Type;
-                            parameter.Format = openApiparameter.Schema.Format;
+                            parameter.Type = openApiParameter.Schema.Type;
+                            parameter.Format = openApiParameter.Schema.Format;
                         }
                     }
 
@@ -363,7 +363,7 @@ public class RuleSchemaHelperService
                     }
                 }
 
-                // 3. Request Body
+                // Request Body
                 if (op.RequestBody != null)
                 {
                     var contentType = SelectBestContentType(op.RequestBody.Content.Keys);
@@ -388,7 +388,7 @@ public class RuleSchemaHelperService
                     }
                 }
 
-                // 4. Responses
+                // Responses
                 foreach (var response in op.Responses)
                 {
                     var statusCode = response.Key;
@@ -420,7 +420,7 @@ public class RuleSchemaHelperService
                     endpoint.Responses[statusCode] = apiResponse;
                 }
 
-                // 5. Security Requirements for this specific operation
+                // Security Requirements for this specific operation
                 if (op.Security != null && op.Security.Count > 0)
                 {
                     foreach (var securityReq in op.Security)

@@ -15,7 +15,7 @@ public class RuleSchemaQueryService
 {
 	private readonly IAdvanceRuleMongoRepository _advanceRuleMongoRepository;
 
-	public RuleSchemaQueryService(ILogger<OpenApiParserService> logger, IAdvanceRuleMongoRepository repository)
+	public RuleSchemaQueryService(ILogger<RuleSchemaQueryService> logger, IAdvanceRuleMongoRepository repository)
 	{
 		_advanceRuleMongoRepository = repository;
 	}
@@ -29,12 +29,7 @@ public class RuleSchemaQueryService
 			query.Order = OrderType.Descending;
 		}
 
-		return (await _advanceRuleMongoRepository.FindByPaginationAsync(filter, query.OrderBy, query.Order, query.PageNumber, query.PageSize)).ToBusinessResponse(delegate(RuleApiSchema x)
-		{
-			SchemaDetailsDto schemaDetailsDto = new SchemaDetailsDto();
-			schemaDetailsDto.Schema = x;
-			return schemaDetailsDto;
-		});
+		return (await _advanceRuleMongoRepository.FindByPaginationAsync(filter, query.OrderBy, query.Order, query.PageNumber, query.PageSize)).ToBusinessResponse(x => new SchemaDetailsDto { Schema = x });
 	}
 
 	public async Task<BusinessResponse<SchemaDetailsDto>> GetSchemaDetails(GetSchemaDetailsQuery query)
@@ -46,21 +41,21 @@ public class RuleSchemaQueryService
 			return businessResponse;
 		}
 
-		RuleApiSchema singleDataWithItemId = await _advanceRuleMongoRepository.GetItemAsync<RuleApiSchema>(x => x.ItemId == query.SchemaItemId);
+		RuleApiSchema schema = await _advanceRuleMongoRepository.GetItemAsync<RuleApiSchema>(x => x.ItemId == query.SchemaItemId);
 		SchemaDetailsDto data = new SchemaDetailsDto
 		{
-			Schema = singleDataWithItemId
+			Schema = schema
 		};
 		List<RuleApiSchemaEndpoint> endpoints = await _advanceRuleMongoRepository.GetItemsAsync<RuleApiSchemaEndpoint>(x => x.RuleApiSchemaItemId == query.SchemaItemId);
 		List<RuleApiSchemaModel> models = await _advanceRuleMongoRepository.GetItemsAsync<RuleApiSchemaModel>(x => x.RuleApiSchemaItemId == query.SchemaItemId);
 		data.Endpoints = endpoints;
-		data.SchemaDocuments = models.Where((RuleApiSchemaModel x) => x.Fields.Count > 0).ToList();
+		data.SchemaDocuments = models.Where(x => x.Fields.Count > 0).ToList();
 		businessResponse.Data = data;
 		return businessResponse;
 	}
 
 	public async Task<BusinessResponse<List<RuleApiEndpointLog>>> GetApiCallLogs(GetApiCallLogsQuery query)
 	{
-		return (await _advanceRuleMongoRepository.FindByPaginationAsync(Builders<RuleApiEndpointLog>.Filter.Empty, string.IsNullOrEmpty(query.OrderBy) ? "CreateDate" : query.OrderBy, OrderType.Descending, query.PageNumber, query.PageSize)).ToBusinessResponse((RuleApiEndpointLog x) => x);
+		return (await _advanceRuleMongoRepository.FindByPaginationAsync(Builders<RuleApiEndpointLog>.Filter.Empty, string.IsNullOrEmpty(query.OrderBy) ? "CreateDate" : query.OrderBy, OrderType.Descending, query.PageNumber, query.PageSize)).ToBusinessResponse(x => x);
 	}
 }
