@@ -145,9 +145,9 @@ namespace AdvanceRule.Core.Repositories
 
         public IMongoCollection<T> GetCollection<T>(MongoCollectionSettings? settings = null)
         {
-            var collection = $@"{typeof(T).Name}s";
+            var collectionName = $"{typeof(T).Name}s";
 
-            return dbContext.GetTenantDataContext(configuration.DbName).GetCollection<T>(collection, settings);
+            return dbContext.GetTenantDataContext(configuration.DbName).GetCollection<T>(collectionName, settings);
         }
     }
 }

@@ -12,27 +12,21 @@ namespace AdvanceRule.Core.Services
        
         private async Task<List<ValidationFailure>> ValidateCommandAsync<TCommand>(TCommand command)
         {
-            var errors = (await Task.WhenAll(GetValidators(command)
+            return (await Task.WhenAll(GetValidators(command)
                  .Select(v => v.ValidateAsync(command)))).SelectMany(result => result.Errors)
                      .Where(error => error != null)
                      .ToList();
-
-            return errors;
         }
 
         private IEnumerable<IValidator<TCommand>> GetValidators<TCommand>(TCommand command)
         {
-            var response = serviceProvider.GetServices<IValidator<TCommand>>()
-                .ToList()
+            return serviceProvider.GetServices<IValidator<TCommand>>()
                 .ToArray();
-
-            return response;
         }
 
         private static BusinessResponse CreateFailedCommandResponse(IEnumerable<ValidationFailure> failure)
         {
-            var res = new CommandResponse(new ValidationResult(failure)).ToBusinessResponse();
-            return res;
+            return new CommandResponse(new ValidationResult(failure)).ToBusinessResponse();
         }
 
         public async Task<BusinessResponse> ValidateAsync<TCommand>(TCommand command)
@@ -40,8 +34,7 @@ namespace AdvanceRule.Core.Services
             var errors = await ValidateCommandAsync(command);
             var response = CreateFailedCommandResponse(errors);
 
-            var errorResponse = errors.Count == 0 ? new BusinessResponse() : response;
-            return errorResponse;
+            return errors.Count == 0 ? new BusinessResponse() : response;
         }
     }
 }

@@ -160,30 +160,30 @@ public static class HelperMethods
     private static void RegisterCollectionScoped(this IServiceCollection services, Type openGenericServiceType,
         IEnumerable<Assembly> assemblies)
     {
-        foreach (var result in assemblies
+        foreach (var implementationType in assemblies
                      .Distinct()
                      .Where(assembly => !assembly.IsDynamic)
                      .SelectMany(assembly => GetTypesFromAssembly(assembly)
                          .Select(type => new { assembly, type }))
-                     .Where(param1 => !param1.type.IsGenericTypeDefinition)
-                     .Where(param1 => ServiceIsAssignableFromImplementation(openGenericServiceType, param1.type) && NotASaga(param1.type))
-                     .Select(param1 => param1.type))
+                     .Where(candidate => !candidate.type.IsGenericTypeDefinition)
+                     .Where(candidate => ServiceIsAssignableFromImplementation(openGenericServiceType, candidate.type) && NotASaga(candidate.type))
+                     .Select(candidate => candidate.type))
         {
-            services.AddScoped(GetServiceType(openGenericServiceType, result), result);
+            services.AddScoped(GetServiceType(openGenericServiceType, implementationType), implementationType);
         }
     }
     private static void RegisterCollectionSingleTon(this IServiceCollection services, Type openGenericServiceType,
         IEnumerable<Assembly> assemblies)
     {
-        foreach (var result in assemblies
+        foreach (var implementationType in assemblies
                      .Distinct()
                      .Where(assembly => !assembly.IsDynamic)
                      .SelectMany(assembly => GetTypesFromAssembly(assembly).Select(type => new { assembly, type }))
-                     .Where(param1 => !param1.type.IsGenericTypeDefinition)
-                     .Where(param1 => ServiceIsAssignableFromImplementation(openGenericServiceType, param1.type) && NotASaga(param1.type))
-                .Select(param1 => param1.type))
+                     .Where(candidate => !candidate.type.IsGenericTypeDefinition)
+                     .Where(candidate => ServiceIsAssignableFromImplementation(openGenericServiceType, candidate.type) && NotASaga(candidate.type))
+                .Select(candidate => candidate.type))
         {
-            services.AddSingleton(GetServiceType(openGenericServiceType, result), result);
+            services.AddSingleton(GetServiceType(openGenericServiceType, implementationType), implementationType);
         }
     }
 

@@ -29,11 +29,11 @@ namespace AdvanceRule.Validators.CommandValidators
         private async Task<bool> MustBeValidNwpNumber(string networkPartnerNr, CancellationToken token)
         {
             var sourcePartnerFilter = Builders<NetworkPartner>.Filter.Eq(x => x.NetworkPartnerNr, networkPartnerNr);
-            var sourceNetworkPatner = await _businessRepository
+            var sourceNetworkPartner = await _businessRepository
                 .Find(sourcePartnerFilter)
                 .FirstOrDefaultAsync(token);
 
-            return sourceNetworkPatner != null;
+            return sourceNetworkPartner != null;
         }
     }
 }

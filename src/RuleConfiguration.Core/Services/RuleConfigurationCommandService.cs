@@ -492,7 +492,7 @@ namespace RuleConfiguration.Core.Services
             var updateModelList = command.Updates.Select(formulaUpdate =>
             {
                 OrganizationRuleConfiguration nwpAttribute = nwpAttrList.First(x => x.ItemId == formulaUpdate.AttributeItemId);
-                FilterDefinition<OrganizationRuleConfiguration> fb = Builders<OrganizationRuleConfiguration>.Filter.Eq(x => x.ItemId, formulaUpdate.AttributeItemId);
+                FilterDefinition<OrganizationRuleConfiguration> filter = Builders<OrganizationRuleConfiguration>.Filter.Eq(x => x.ItemId, formulaUpdate.AttributeItemId);
 
                 var valueCalculation = formulaUpdate.ValueCalculations.Select(calculation =>
                 {
@@ -522,7 +522,7 @@ namespace RuleConfiguration.Core.Services
                         .Set(x => x.CustomDescription, formulaUpdate.CustomDescription);
                 }
 
-                return new UpdateOneModel<OrganizationRuleConfiguration>(fb, def);
+                return new UpdateOneModel<OrganizationRuleConfiguration>(filter, def);
             }).ToList();
 
             await advanceRuleMongoRepository.BulkWriteAsync(updateModelList);

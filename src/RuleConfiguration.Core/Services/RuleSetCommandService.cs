@@ -22,8 +22,7 @@ namespace RuleConfiguration.Core.Services
             var response = new BusinessResponse();
             schemaItemIds??= new List<string>();
 
-            var getSchemaDuplication = await _repository.GetItemsAsync<RuleApiSchema>(x => schemaItemIds.Contains(x.ItemId));
-            var schemas = getSchemaDuplication;
+            var schemas = await _repository.GetItemsAsync<RuleApiSchema>(x => schemaItemIds.Contains(x.ItemId));
             if (!schemaItemIds.All(x => schemas.Any(y => y.ItemId == x)))
             {
                 response.AddErrorMessage("CONTAINS_INVALID_SCHEMA_IDS", "Contains invalid schema ids");
